@@ -98,14 +98,25 @@ public static class SplineGeometry
     public static Dictionary<string, JsonElement> WithPoints(
         IReadOnlyDictionary<string, JsonElement> settings,
         IReadOnlyList<CanvasPoint> points,
-        bool markModified = true)
+        bool markModified = true,
+        bool snapEndpoints = false)
     {
-        return new Dictionary<string, JsonElement>(settings)
+        var clamped = points.Select(Clamp).ToArray();
+        var updated = new Dictionary<string, JsonElement>(settings)
         {
-            ["geometry.splinePoints"] = JsonSerializer.SerializeToElement(points.Select(Clamp).ToArray()),
+            ["geometry.splinePoints"] = JsonSerializer.SerializeToElement(clamped),
             ["geometry.pointEditingEnabled"] = JsonSerializer.SerializeToElement(true),
             ["geometry.pointsModified"] = JsonSerializer.SerializeToElement(markModified)
         };
+        if (snapEndpoints)
+        {
+            updated["geometry.connectorStartX"] = JsonSerializer.SerializeToElement(clamped[0].X);
+            updated["geometry.connectorStartY"] = JsonSerializer.SerializeToElement(clamped[0].Y);
+            updated["geometry.connectorEndX"] = JsonSerializer.SerializeToElement(clamped[^1].X);
+            updated["geometry.connectorEndY"] = JsonSerializer.SerializeToElement(clamped[^1].Y);
+        }
+
+        return updated;
     }
 
     public static Dictionary<string, JsonElement> EnablePointEditing(AnnotationObject annotationObject)

@@ -35,3 +35,51 @@ public sealed record AnnotationObject
     [JsonExtensionData]
     public Dictionary<string, JsonElement> ExtensionData { get; init; } = [];
 }
+
+public enum AnnotationKind
+{
+    None,
+    Text,
+    Image,
+    Line,
+    Arrow,
+    CurvedArrow,
+    Connector,
+    CurvedConnector,
+    Spline,
+    Rectangle,
+    RoundedRectangle,
+    Ellipse,
+    Triangle,
+    Diamond,
+    Hexagon,
+    Star,
+    Heart,
+    Callout
+}
+
+public enum ConnectorEndStyle
+{
+    None,
+    SharpArrow
+}
+
+public enum ObjectAlignment
+{
+    Left,
+    HorizontalCenter,
+    Right,
+    Top,
+    VerticalCenter,
+    Bottom
+}
+
+public sealed record EditorDocument
+{
+    public int FormatVersion { get; init; } = 1;
+    public Guid ProjectId { get; init; } = Guid.NewGuid();
+    public PixelSize OriginalPixelSize { get; init; }
+    public CanvasSize CanvasSize { get; init; }
+    public CanvasRect? BaseImageBounds { get; init; }
+    public List<AnnotationObject> Objects { get; init; } = [];
+}
