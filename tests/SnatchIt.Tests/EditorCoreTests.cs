@@ -186,6 +186,8 @@ public sealed class EditorCoreTests
 
         session.PasteImage(AnnotationDefaults.Create(AnnotationKind.Image, new CanvasRect(0, 0, 400, 50)), expandCanvas: true);
         Assert.Equal((new CanvasSize(400, 200), "Image 1"), (session.CanvasSize, session.SelectedObjects[0].Name));
+        session.PasteImage(AnnotationDefaults.Create(AnnotationKind.Image, new CanvasRect(350, 150, 100, 100)), expandCanvas: true);
+        Assert.Equal(new CanvasSize(450, 250), session.CanvasSize);
         Assert.Throws<ArgumentOutOfRangeException>(() => session.PasteImage(a, expandCanvas: false));
     }
 

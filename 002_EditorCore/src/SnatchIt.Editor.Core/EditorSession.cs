@@ -148,7 +148,7 @@ public sealed class EditorSession
             LayerOrder = _state.Objects.Count,
         };
         var canvasSize = expandCanvas
-            ? new CanvasSize(Math.Max(_state.CanvasSize.Width, bounds.Width), Math.Max(_state.CanvasSize.Height, bounds.Height))
+            ? new CanvasSize(Math.Max(_state.CanvasSize.Width, bounds.X + bounds.Width), Math.Max(_state.CanvasSize.Height, bounds.Y + bounds.Height))
             : _state.CanvasSize;
 
         Commit(
