@@ -107,9 +107,9 @@ public sealed class WpfImageLoader
             2 => new ScaleTransform(-1, 1),
             3 => new RotateTransform(180),
             4 => new ScaleTransform(1, -1),
-            5 => CreateTransform(new ScaleTransform(-1, 1), new RotateTransform(90)),
+            5 => CreateTransform(new ScaleTransform(-1, 1), new RotateTransform(270)),
             6 => new RotateTransform(90),
-            7 => CreateTransform(new ScaleTransform(-1, 1), new RotateTransform(270)),
+            7 => CreateTransform(new ScaleTransform(-1, 1), new RotateTransform(90)),
             8 => new RotateTransform(270),
             _ => null
         };
