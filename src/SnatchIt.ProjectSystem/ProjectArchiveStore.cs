@@ -63,7 +63,7 @@ public static class ProjectArchiveStore
             ModifiedAtUtc = now,
             OriginalImageEntry = "original/base-image.png",
             OriginalMediaType = "image/png",
-            ThumbnailEntry = "thumbnail.png"
+            ThumbnailEntry = ProjectArchiveFormat.ThumbnailEntry
         };
         var metadata = new ProjectMetadata
         {
@@ -78,11 +78,11 @@ public static class ProjectArchiveStore
             using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: false))
             {
-                WriteJson(archive, "manifest.json", manifest);
-                WriteJson(archive, "project.json", content.Document);
-                WriteJson(archive, "metadata.json", metadata);
+                WriteJson(archive, ProjectArchiveFormat.ManifestEntry, manifest);
+                WriteJson(archive, ProjectArchiveFormat.DocumentEntry, content.Document);
+                WriteJson(archive, ProjectArchiveFormat.MetadataEntry, metadata);
                 WriteBytes(archive, "original/base-image.png", content.OriginalImagePng);
-                WriteBytes(archive, "thumbnail.png", content.ThumbnailPng);
+                WriteBytes(archive, ProjectArchiveFormat.ThumbnailEntry, content.ThumbnailPng);
             }
 
             // Validate the complete archive before atomically publishing it.
@@ -100,11 +100,11 @@ public static class ProjectArchiveStore
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         using var archive = OpenArchive(path);
         var entries = ValidateEntries(archive);
-        var manifest = ReadJson<ProjectManifest>(GetRequiredEntry(entries, "manifest.json"));
-        var document = ReadJson<EditorDocument>(GetRequiredEntry(entries, "project.json"));
-        var metadata = ReadJson<ProjectMetadata>(GetRequiredEntry(entries, "metadata.json"));
+        var manifest = ReadJson<ProjectManifest>(GetRequiredEntry(entries, ProjectArchiveFormat.ManifestEntry));
+        var document = ReadJson<EditorDocument>(GetRequiredEntry(entries, ProjectArchiveFormat.DocumentEntry));
+        var metadata = ReadJson<ProjectMetadata>(GetRequiredEntry(entries, ProjectArchiveFormat.MetadataEntry));
 
-        if (manifest.FormatVersion != 1 || document.FormatVersion != 1)
+        if (manifest.FormatVersion != ProjectArchiveFormat.CurrentVersion || document.FormatVersion != 1)
         {
             throw new NotSupportedException("This project was created by an unsupported Snatch It version.");
         }
@@ -137,9 +137,9 @@ public static class ProjectArchiveStore
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         using var archive = OpenArchive(path);
         var entries = ValidateEntries(archive);
-        var manifest = ReadJson<ProjectManifest>(GetRequiredEntry(entries, "manifest.json"));
-        var metadata = ReadJson<ProjectMetadata>(GetRequiredEntry(entries, "metadata.json"));
-        if (manifest.FormatVersion != 1
+        var manifest = ReadJson<ProjectManifest>(GetRequiredEntry(entries, ProjectArchiveFormat.ManifestEntry));
+        var metadata = ReadJson<ProjectMetadata>(GetRequiredEntry(entries, ProjectArchiveFormat.MetadataEntry));
+        if (manifest.FormatVersion != ProjectArchiveFormat.CurrentVersion
             || manifest.ProjectId == Guid.Empty
             || manifest.ProjectId != metadata.ProjectId)
         {
@@ -209,7 +209,7 @@ public static class ProjectArchiveStore
 
     private static byte[] ReadBytes(ZipArchiveEntry entry, long maximumLength)
     {
-        if (entry.Length <= 0 || entry.Length > maximumLength || entry.Length > Int32.MaxValue)
+        if (entry.Length <= 0 || entry.Length > maximumLength || entry.Length > int.MaxValue)
         {
             throw new InvalidDataException($"The project entry '{entry.FullName}' has an invalid size.");
         }
@@ -236,7 +236,7 @@ public static class ProjectArchiveStore
     }
 
     private static string NormalizeTitle(string title)
-        => String.IsNullOrWhiteSpace(title) ? "Untitled Project" : title.Trim();
+        => string.IsNullOrWhiteSpace(title) ? "Untitled Project" : title.Trim();
 
     private static void ValidatePng(byte[] bytes, string description)
     {
