@@ -12,7 +12,7 @@ public static class AnnotationDefaults
             throw new ArgumentOutOfRangeException(nameof(kind));
         }
 
-        var annotation = new AnnotationObject
+        return new AnnotationObject
         {
             Kind = kind,
             Bounds = bounds,
@@ -46,6 +46,5 @@ public static class AnnotationDefaults
                 _ => [],
             },
         };
-        return annotation;
     }
 }

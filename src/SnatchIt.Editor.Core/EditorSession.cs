@@ -324,7 +324,7 @@ public sealed class EditorSession
 
         var usedNames = _state.Objects
             .Where(item => item.Id != objectId && !string.IsNullOrWhiteSpace(item.Name))
-            .Select(item => item.Name!)
+            .Select(item => item.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var uniqueName = trimmed;
         for (var suffix = 2; usedNames.Contains(uniqueName); suffix++)
@@ -508,7 +508,7 @@ public sealed class EditorSession
                 ? 0
                 : Math.Clamp(currentBend + change, -100, 100);
 
-            var settings = new System.Collections.Generic.Dictionary<string, JsonElement>(
+            var settings = new Dictionary<string, JsonElement>(
                 item.ToolSettings)
             {
                 ["geometry.bend"] = JsonSerializer.SerializeToElement(nextBend),
@@ -599,27 +599,18 @@ public sealed class EditorSession
         var usedNames = _state.Objects
             .Select(item => item.Name)
             .Where(name => !string.IsNullOrWhiteSpace(name))
-            .Select(name => name!)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return source
-            .Select((item, index) =>
+            .Select((item, index) => item with
             {
-                var copied = item with
+                Id = Guid.NewGuid(),
+                Name = ReserveUniqueObjectName(item.Kind, usedNames),
+                Bounds = ValidateBounds(item.Bounds with
                 {
-                    Id = Guid.NewGuid(),
-                    Name = ReserveUniqueObjectName(item.Kind, usedNames),
-                    Bounds = item.Bounds with
-                    {
-                        X = item.Bounds.X + offset,
-                        Y = item.Bounds.Y + offset,
-                    },
-                };
-                copied = copied with
-                {
-                    Bounds = ValidateBounds(copied.Bounds),
-                    LayerOrder = _state.Objects.Count + index,
-                };
-                return copied;
+                    X = item.Bounds.X + offset,
+                    Y = item.Bounds.Y + offset,
+                }),
+                LayerOrder = _state.Objects.Count + index,
             })
             .ToArray();
     }
@@ -881,7 +872,6 @@ public sealed class EditorSession
         var usedNames = objects
             .Select(item => item.Name)
             .Where(name => !string.IsNullOrWhiteSpace(name))
-            .Select(name => name!)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return ReserveUniqueObjectName(kind, usedNames);
     }

@@ -22,6 +22,6 @@ public static class ProjectArchiveFormat
         }
 
         var segments = entryName.Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return segments.Length > 0 && segments.All(segment => segment is not ("..") and not ("."));
+        return segments.Length > 0 && segments.All(segment => segment is not ".." and not ".");
     }
 }
