@@ -78,7 +78,7 @@ public static class ConnectorGeometry
 
     public static AnnotationObject MoveEndpoint(AnnotationObject annotationObject, int endpointIndex, CanvasPoint point)
     {
-        if (annotationObject.Kind is not (AnnotationKind.Spline or AnnotationKind.CurvedArrow)
+        if (annotationObject.Kind is not (AnnotationKind.Spline or AnnotationKind.CurvedArrow or AnnotationKind.CurvedConnector)
             || endpointIndex is < 0 or > 1 || !double.IsFinite(point.X) || !double.IsFinite(point.Y))
         {
             return annotationObject;

@@ -494,6 +494,7 @@ public sealed class EditorSession
         {
             if (item.Kind is not (
                 AnnotationKind.Connector or
+                AnnotationKind.CurvedConnector or
                 AnnotationKind.Arrow or
                 AnnotationKind.CurvedArrow))
             {
@@ -520,9 +521,12 @@ public sealed class EditorSession
 
             return item with
             {
-                Kind = item.Kind is AnnotationKind.Connector or AnnotationKind.Arrow
-                    ? AnnotationKind.CurvedArrow
-                    : item.Kind,
+                Kind = item.Kind switch
+                {
+                    AnnotationKind.Connector => AnnotationKind.CurvedConnector,
+                    AnnotationKind.Arrow => AnnotationKind.CurvedArrow,
+                    _ => item.Kind,
+                },
                 ToolSettings = settings,
             };
         });

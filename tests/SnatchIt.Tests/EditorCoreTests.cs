@@ -216,6 +216,17 @@ public sealed class EditorCoreTests
         var end = ConnectorGeometry.GetCanvasEndpoints(session.SelectedObjects[0]).End;
         Assert.Equal((150d, 80d), (Math.Round(end.X, 6), Math.Round(end.Y, 6)));
 
+        Add(session, AnnotationKind.Connector, new CanvasRect(0, 0, 100, 50));
+        session.AdjustSelectedBend(20);
+        session.AdjustSelectedBend(10);
+        var connector = session.SelectedObjects[0];
+        Assert.Equal(AnnotationKind.CurvedConnector, connector.Kind);
+        Assert.Equal(ConnectorEndStyle.None, ConnectorGeometry.GetEndStyle(connector, 1));
+        Assert.Equal(SplineGeometry.GetBentConnectorPoints(30), SplineGeometry.GetPoints(connector));
+        session.SetSelectedConnectorEndpoint(0, new CanvasPoint(20, 10));
+        var start = ConnectorGeometry.GetCanvasEndpoints(session.SelectedObjects[0]).Start;
+        Assert.Equal((20d, 10d), (Math.Round(start.X, 6), Math.Round(start.Y, 6)));
+
         Add(session, AnnotationKind.Line, new CanvasRect(0, 0, 100, 50));
         session.EnableSelectedPointEditing();
         var line = session.SelectedObjects[0];
